@@ -1,0 +1,14 @@
+namespace Image2PDFPro.Core.Licensing;
+
+public enum LicenseDecisionKind
+{
+    Allowed,
+    RequiresEmail,
+    RequiresRegistration,
+    Pending,
+    Blocked,
+    Rejected,
+    Expired,
+    ServerUnavailable,
+    Error
+}

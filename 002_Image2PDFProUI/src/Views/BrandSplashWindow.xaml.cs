@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace Image2PDFPro.UI.Views;
+
+public partial class BrandSplashWindow : Window
+{
+    public BrandSplashWindow()
+    {
+        InitializeComponent();
+    }
+}
