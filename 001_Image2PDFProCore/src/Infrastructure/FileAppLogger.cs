@@ -16,7 +16,7 @@ public sealed class FileAppLogger : IAppLogger
         _filePath = Path.Combine(root, $"image2pdf-{DateTime.Now:yyyyMMdd}.log");
     }
     public void Information(string message) => Write("INFO", message);
-    public void Error(string message, Exception exception) => Write("ERROR", $"{message} | {exception.GetType().Name}: {exception.Message}\n{exception}");
+    public void Error(string message, Exception? exception) => Write("ERROR", exception is null ? message : $"{message} | {exception.GetType().Name}: {exception.Message}\n{exception}");
     /// <summary>
     /// The lock serialises appends within this instance; write failures are dropped so logging
     /// never throws.

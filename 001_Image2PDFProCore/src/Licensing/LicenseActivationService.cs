@@ -82,7 +82,7 @@ public sealed class LicenseActivationService : IDisposable
     {
         var cached = _cache.Load();
         if (cached is null)
-            return new LicenseDecision(LicenseDecisionKind.Required, "Activate Upscale X with your approved Gmail account.");
+            return new LicenseDecision(LicenseDecisionKind.RequiresEmail, "Activate Upscale X with your approved Gmail account.");
 
         if (_firebase is null && cached.Backend != "Server")
             return new LicenseDecision(
@@ -99,7 +99,7 @@ public sealed class LicenseActivationService : IDisposable
 	        var now = DateTimeOffset.UtcNow;
 	        var clockState = TokenTimes.TryClassifyClock(
 	            cached.LeaseIssuedUtc,
-	            cached.LeaseExpiresUtc,
+	            cached.AccessExpiresUtc,
 	            cached.LastObservedUtc,
 	            now);
 		        var hardDeadline = cached.AccessExpiresUtc ?? cached.LastCheckedUtc.AddDays(_offlineAccessDays);
@@ -185,7 +185,7 @@ public sealed class LicenseActivationService : IDisposable
     public async Task<LicenseDecision> RegisterTrialAsync(TrialRegistration registration, CancellationToken token = default)
     {
         var email = registration.Email.Trim().ToLowerInvariant();
-        if (string.IsNullOrWhiteSpace(registration.CustomerName))
+        if (string.IsNullOrWhiteSpace(registration.FullName))
             return new LicenseDecision(LicenseDecisionKind.Error, "Enter your name.", null);
         if (!EmailAddress.TryNormalize(email, out _))
             return new LicenseDecision(LicenseDecisionKind.Error, "Enter a valid email address, such as Gmail, Yahoo, Outlook, or your business email.", null);
@@ -196,14 +196,14 @@ public sealed class LicenseActivationService : IDisposable
         var response = _firebase is not null
             ? await RequestBackendAsync(email, token).ConfigureAwait(false)
             : await _api!.RegisterTrialAsync(normalized, _device, token).ConfigureAwait(false);
-        return await ProcessResponseAsync(email, response, _cache.Load(), token, registration.CustomerName, registration.CompanyName, normalized.ContactNumber).ConfigureAwait(false);
+        return await ProcessResponseAsync(email, response, _cache.Load(), token, registration.FullName, registration.BusinessName, normalized.ContactNumber).ConfigureAwait(false);
     }
 
     public async Task<LicenseDecision> RefreshAsync(CancellationToken token = default)
     {
         var cached = _cache.Load();
         if (cached is null || string.IsNullOrWhiteSpace(cached.Email))
-            return new LicenseDecision(LicenseDecisionKind.Required, "Start a trial or activate an approved Google account.");
+            return new LicenseDecision(LicenseDecisionKind.RequiresEmail, "Start a trial or activate an approved Google account.");
 
 	        var status = _firebase is not null
 	            ? (cached.IsGuestTrial
@@ -236,7 +236,7 @@ public sealed class LicenseActivationService : IDisposable
                 Task logout = _firebase is not null
                     ? (cached.IsGuestTrial
                         ? _firebase.GuestTrialAsync(_device, false, token)
-                        : _firebase.LogoutAsync(cached.Email, _device, token))
+                        : _firebase.LogoutDeviceAsync(cached.Email, _device, token))
                     : _api!.LogoutAsync(cached.Email, _device, token);
                 await logout.ConfigureAwait(false);
             }
@@ -246,7 +246,7 @@ public sealed class LicenseActivationService : IDisposable
             }
         }
 
-        return new LicenseDecision(LicenseDecisionKind.Required, "Start a trial or activate an approved Google account.");
+        return new LicenseDecision(LicenseDecisionKind.RequiresEmail, "Start a trial or activate an approved Google account.");
     }
 
     private async Task<LicenseDecision> ProcessResponseAsync(
@@ -271,7 +271,7 @@ public sealed class LicenseActivationService : IDisposable
                 var directExpiry = response.LeaseExpiresUtc.Value;
                 var directOfflineDeadline = now.AddDays(response.LicenseType == "Paid" ? PaidVerificationDays : _offlineAccessDays);
                 if (directExpiry <= now)
-                    return new LicenseDecision(LicenseDecisionKind.ServerUnavailable, "This license has expired. Please contact support@licensing.example.", email, directExpiry, false, string.Equals(response.LicenseType, "Trial", StringComparison.OrdinalIgnoreCase));
+                    return new LicenseDecision(LicenseDecisionKind.Expired, "This license has expired. Please contact support@licensing.example.", email, directExpiry, false, string.Equals(response.LicenseType, "Trial", StringComparison.OrdinalIgnoreCase));
                 _cache.Save(new LicenseCacheRecord
                 {
                     IsGuestTrial = response.IsGuestTrial,
@@ -320,6 +320,7 @@ public sealed class LicenseActivationService : IDisposable
                 ServerKeyFingerprint = receivedFingerprint,
                 Backend = existing?.Backend ?? "Server",
 	                AccessExpiresUtc = payload.ExpiresAtUtc,
+	                LeaseIssuedUtc = payload.IssuedAtUtc,
 	                CustomerName = FirstValue(response.CustomerName, customerName, existing?.CustomerName),
 	                CompanyName = FirstValue(response.CompanyName, companyName, existing?.CompanyName),
 	                ContactNumber = FirstValue(response.ContactNumber, contactNumber, existing?.ContactNumber),
@@ -336,7 +337,7 @@ public sealed class LicenseActivationService : IDisposable
         if (status.Equals("NotRegistered", StringComparison.OrdinalIgnoreCase))
         {
             _cache.Clear();
-            return new LicenseDecision(LicenseDecisionKind.NotRegistered, response.Message, email, null);
+            return new LicenseDecision(LicenseDecisionKind.RequiresRegistration, response.Message, email, null);
         }
 
         var updated = existing ?? new LicenseCacheRecord();
@@ -360,9 +361,9 @@ public sealed class LicenseActivationService : IDisposable
 	        if (status.Equals("Rejected", StringComparison.OrdinalIgnoreCase))
             return new LicenseDecision(LicenseDecisionKind.Rejected, response.Message, email);
 	        if (status.Equals("Expired", StringComparison.OrdinalIgnoreCase))
-	            return new LicenseDecision(LicenseDecisionKind.ServerUnavailable, response.Message, email, response.LeaseExpiresUtc, false, response.LicenseType == "Trial");
+	            return new LicenseDecision(LicenseDecisionKind.Expired, response.Message, email, response.LeaseExpiresUtc, false, response.LicenseType == "Trial");
 	        if (status.Equals("LoggedOut", StringComparison.OrdinalIgnoreCase) || status.Equals("SessionActive", StringComparison.OrdinalIgnoreCase))
-	            return new LicenseDecision(LicenseDecisionKind.Required, response.Message, email);
+	            return new LicenseDecision(LicenseDecisionKind.RequiresEmail, response.Message, email);
 	        return new LicenseDecision(LicenseDecisionKind.Error, string.IsNullOrWhiteSpace(response.Message) ? "Activation failed." : response.Message, email);
     }
 

@@ -17,6 +17,23 @@ public sealed record TrialRegistrationRequest(
 {
 }
 
+public sealed record DeviceIdentity(string DeviceId, string DeviceName, string OperatingSystem, string AppVersion, string TrialDeviceId);
+
+public sealed record TrialRegistration(string FullName, string BusinessName, string Email, string ContactNumber, bool PreserveExistingProfile = false);
+
+public sealed record AccessRegistration(string FullName, string BusinessName, string Email, string ContactNumber, int RequestedPlanMonths)
+{
+    /// <summary>
+    /// The first problem in form order, or null: name, email, contact (blank or 7 to 15 digits) and
+    /// a plan of 1 to 12 months.
+    /// </summary>
+    public string? Validate() =>
+        string.IsNullOrWhiteSpace(FullName) || FullName.Trim().Length < 2 ? "Enter your name." :
+        !EmailAddress.TryNormalize(Email, out _) ? "Enter a valid email address, such as Gmail, Yahoo, Outlook, or your business email." :
+        (ContactNumber ?? string.Empty).Count(char.IsDigit) is > 0 and (< 7 or > 15) ? "Enter a valid contact number." :
+        RequestedPlanMonths is < 1 or > 12 ? "Choose a plan." : null;
+}
+
 public sealed class ActivationResponse
 {
     public bool IsGuestTrial { get; set; }
@@ -73,6 +90,7 @@ public sealed class LicenseCacheRecord
     public string? ServerKeyFingerprint { get; set; }
     public DateTimeOffset LastCheckedUtc { get; set; }
     public DateTimeOffset? AccessExpiresUtc { get; set; }
+    public DateTimeOffset? LeaseIssuedUtc { get; set; }
     public DateTimeOffset? NextVerificationUtc { get; set; }
     public DateTimeOffset? LastObservedUtc { get; set; }
     public int PaidOfflinePolicyVersion { get; set; }
@@ -99,6 +117,9 @@ public sealed record LicenseDecision(
 
 public static class EmailAddress
 {
+    public static string Normalize(string value) =>
+        TryNormalize(value, out var normalized) ? normalized : throw new ArgumentException("Enter a valid email address.", nameof(value));
+
     public static bool TryNormalize(string? value, out string normalized)
     {
         normalized = string.Empty;

@@ -10,7 +10,7 @@ public static class VerifiedSubscriptionLogin
         var prepared = await prepareDevice();
         // Block, revoke and expiry decisions are applied right away, skipping both activation and
         // the trial.
-        if (prepared.Kind is LicenseDecisionKind.Blocked or LicenseDecisionKind.Revoked or LicenseDecisionKind.Expired)
+        if (prepared.Kind is LicenseDecisionKind.Blocked or LicenseDecisionKind.Expired)
         {
             apply(prepared);
             return;

@@ -155,7 +155,7 @@ public sealed class ImageExportService : IImageExportService
         }
     }
 
-    private static MagickImage LoadOrientedImage(ImageDocumentItem item)
+    internal static MagickImage LoadOrientedImage(ImageDocumentItem item)
     {
         var image = new MagickImage(item.FilePath);
         image.AutoOrient();
@@ -166,11 +166,11 @@ public sealed class ImageExportService : IImageExportService
         return image;
     }
 
-    private static void PrepareExportImage(MagickImage image, RasterExportFormat format, ImageExportOptions options)
+    internal static void PrepareExportImage(MagickImage image, RasterExportFormat format, ImageExportOptions options)
     {
         // JPEG cannot hold alpha, so transparency is flattened onto white here; PNG keeps its
         // alpha.
-        if (format is RasterExportFormat.Jpeg)
+        if (format is RasterExportFormat.Jpg)
         {
             image.BackgroundColor = MagickColors.White;
             image.Alpha(AlphaOption.Remove);
@@ -184,7 +184,7 @@ public sealed class ImageExportService : IImageExportService
             image.RemoveArtifact("png:exclude-chunks");
             image.Settings.SetDefine(MagickFormat.Png32, "exclude-chunks", "date,time");
         }
-        image.Format = format is RasterExportFormat.Jpeg ? MagickFormat.Jpeg : MagickFormat.Png32;
+        image.Format = format is RasterExportFormat.Jpg ? MagickFormat.Jpeg : MagickFormat.Png32;
         // Metadata stripping also removes image/print resolution. Preserve
         // the selected export/print DPI explicitly in the encoded files.
         var outputDpi = OutputDpiCatalog.Normalize(options.OutputDpi);
@@ -195,7 +195,7 @@ public sealed class ImageExportService : IImageExportService
             : new Density(outputDpi, outputDpi, DensityUnit.PixelsPerInch);
         image.Settings.Density = image.Density;
         // Any quality level not listed here falls to 68.
-        if (format is RasterExportFormat.Jpeg) image.Quality = options.Quality switch
+        if (format is RasterExportFormat.Jpg) image.Quality = options.Quality switch
         {
             ImageQuality.Maximum => 98, ImageQuality.High => 92, ImageQuality.Medium => 82, _ => 68
         };
@@ -203,7 +203,7 @@ public sealed class ImageExportService : IImageExportService
 
     private static void WriteExportImage(MagickImage image, string outputPath, RasterExportFormat format, int requestedDpi)
     {
-        image.Write(outputPath, format == RasterExportFormat.Jpeg ? MagickFormat.Jpeg : MagickFormat.Png32);
+        image.Write(outputPath, format == RasterExportFormat.Jpg ? MagickFormat.Jpeg : MagickFormat.Png32);
         if (format == RasterExportFormat.Png)
         {
             // The encoder's pHYs chunk is replaced afterward with an exact value computed from the
@@ -337,7 +337,7 @@ public sealed class ImageExportService : IImageExportService
         int index,
         int imageCount)
     {
-        var extension = format == RasterExportFormat.Jpeg ? ".jpg" : ".png";
+        var extension = format == RasterExportFormat.Jpg ? ".jpg" : ".png";
         var suffix = upscaleMode == AiUpscaleMode.Off
             ? tagged ? " - Tagged" : " - Exported"
             : tagged ? " - Upscaled Tagged" : " - Upscaled";
@@ -360,12 +360,12 @@ public sealed class ImageExportService : IImageExportService
     /// Reports synchronously on the calling thread, unlike Progress&lt;T&gt;, which posts to a
     /// captured context.
     /// </summary>
-    private sealed class InlineProgress<T>(Action<T> report) : IProgress<T>
+    internal sealed class InlineProgress<T>(Action<T> report) : IProgress<T>
     {
         public void Report(T value) => report(value);
     }
 
-    private static string EnsureTempDirectory(string? value, bool memoryOptimization)
+    internal static string EnsureTempDirectory(string? value, bool memoryOptimization)
     {
         var tempRoot = string.IsNullOrWhiteSpace(value) ? Path.GetTempPath() : Path.GetFullPath(value);
         Directory.CreateDirectory(tempRoot);
@@ -376,7 +376,7 @@ public sealed class ImageExportService : IImageExportService
         return tempRoot;
     }
 
-    private static void TryDelete(string path)
+    internal static void TryDelete(string path)
     {
         try { if (File.Exists(path)) File.Delete(path); }
         catch { }

@@ -378,12 +378,12 @@ public sealed class TagOverlayRenderer
         string text = preset.BorderText.Trim();
         double fontSize = Math.Max(7, Math.Clamp(preset.BorderTextFontSize, 7, 120) * scale);
         var color = ParseColor(preset.BorderTextColor, MagickColors.White);
-        if (preset.BorderTextPosition is TagBorderTextPosition.Top or TagBorderTextPosition.Bottom)
+        if (preset.BorderTextPosition is TagBorderTextPosition.TopHorizontal or TagBorderTextPosition.BottomHorizontal)
         {
             // Top text's baseline sits a little past the middle of the top band. Bottom text's
             // baseline sits 28% of the band above the image edge, or 0.3 font sizes if that is
             // larger.
-            double y = preset.BorderTextPosition == TagBorderTextPosition.Top
+            double baseline = preset.BorderTextPosition == TagBorderTextPosition.TopHorizontal
                 ? Math.Max(fontSize, insetY * 0.58 + fontSize * 0.30)
                 : height - Math.Max(fontSize * 0.3, insetY * 0.28);
             CreateTextDrawables(
@@ -392,7 +392,7 @@ public sealed class TagOverlayRenderer
                 color,
                 TextAlignment.Center,
                 preset.BorderTextBold)
-                .Text(width / 2d, y, text)
+                .Text(width / 2d, baseline, text)
                 .Draw(image);
             return;
         }
