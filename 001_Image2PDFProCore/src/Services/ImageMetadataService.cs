@@ -19,9 +19,11 @@ public sealed class ImageMetadataService : IImageMetadataService
             // statistics. Those statistics decode the complete bitmap and are
             // unnecessary for PDF sizing/placement.
             var info = new MagickImageInfo(filePath);
-            // A missing density, or one outside 10..2400 or not finite, falls back to 96 DPI.
-            var dpiX = NormalizeDpi(info.Density?.X ?? 96);
-            var dpiY = NormalizeDpi(info.Density?.Y ?? 96);
+            // A missing density, or one outside 10..2400 or not finite, falls back to 96 DPI. PNG
+            // stores its density per centimetre, so it is converted to pixels per inch first.
+            var density = info.Density?.ChangeUnits(DensityUnit.PixelsPerInch);
+            var dpiX = NormalizeDpi(density?.X ?? 96);
+            var dpiY = NormalizeDpi(density?.Y ?? 96);
             // The checked casts throw OverflowException if the width or height exceeds
             // int.MaxValue.
             return new ImageMetadata(

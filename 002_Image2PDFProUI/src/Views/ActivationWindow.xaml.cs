@@ -174,11 +174,11 @@ public partial class ActivationWindow : Window
         var result = await _activation.LoginExistingAsync(profile.Email);
         // An email with no membership yet is first registered through RequestAsync before seat
         // activation.
-        if (result.Kind == LicenseDecisionKind.MembershipRequired)
+        if (result.Kind == LicenseDecisionKind.RequiresRegistration)
             result = await _activation.RequestAsync(profile.Email);
         // Blocked, unreachable and error results end the flow here. Seat claiming and guest
         // linking would be pointless or misleading for them.
-        if (result.Kind is LicenseDecisionKind.DeviceBlocked or LicenseDecisionKind.ServerUnreachable or
+        if (result.Kind is LicenseDecisionKind.Blocked or LicenseDecisionKind.ServerUnavailable or
             LicenseDecisionKind.Error)
         {
             ApplyDecision(result);
@@ -186,7 +186,7 @@ public partial class ActivationWindow : Window
         }
         // Seat claiming is skipped when the device limit is already reached. A guest trial link
         // gets its chance before that limit is reported.
-        if (result.Kind != LicenseDecisionKind.DeviceLimitReached && await TryActivateAccountSeatAsync(profile))
+        if (result.Kind != LicenseDecisionKind.Rejected && await TryActivateAccountSeatAsync(profile))
             return;
         // A guest trial started on this PC is attached to the account when possible. That outcome
         // then replaces the login result.
@@ -196,7 +196,7 @@ public partial class ActivationWindow : Window
             ApplyDecision(guest);
             return;
         }
-        if (result.Kind == LicenseDecisionKind.DeviceLimitReached)
+        if (result.Kind == LicenseDecisionKind.Rejected)
         {
             ApplyDecision(result);
             return;
@@ -222,7 +222,7 @@ public partial class ActivationWindow : Window
                     await _activation.LoginExistingAsync(requestedEmail);
             // Allowed, blocked and guest-trial results are shown as-is. Only an account that is
             // not yet allowed goes on to try restoring a stored sign-in.
-            if (result.IsAllowed || result.Kind == LicenseDecisionKind.DeviceBlocked || _activation.IsGuestTrial)
+            if (result.IsAllowed || result.Kind == LicenseDecisionKind.Blocked || _activation.IsGuestTrial)
             {
                 ApplyDecision(result);
                 return;
@@ -237,7 +237,7 @@ public partial class ActivationWindow : Window
             // With no restorable sign-in the result is AccessRequired. An empty message when no
             // email was typed keeps the status card hidden.
             ApplyDecision(new LicenseDecision(
-                LicenseDecisionKind.AccessRequired,
+                LicenseDecisionKind.RequiresEmail,
                 string.IsNullOrWhiteSpace(requestedEmail) ? "" :
                     "Sign in to verify your existing subscription. Do not purchase again if already paid.",
                 requestedEmail));
@@ -249,7 +249,7 @@ public partial class ActivationWindow : Window
         catch
         {
             ApplyDecision(new LicenseDecision(
-                LicenseDecisionKind.ServerUnreachable,
+                LicenseDecisionKind.ServerUnavailable,
                 "Your subscription could not be verified. Check your connection and try again; do not pay again."));
         }
         finally
@@ -448,7 +448,7 @@ public partial class ActivationWindow : Window
             profile.Email,
             _activation.Device.DeviceId,
             "claim-seat",
-            idToken: profile.IdToken);
+            googleIdToken: profile.IdToken);
         if (response.State == "no-subscription")
             return false;
         // All PC slots are taken. The user picks a PC to release, and the claim is retried with
@@ -468,7 +468,7 @@ public partial class ActivationWindow : Window
             // fall through to guest linking or plain login.
             if (dialog.ShowDialog() != true || list.SelectedItem is not BillingDevice selected)
                 return true;
-            response = await client.BillingAsync(profile.Email, _activation.Device.DeviceId, "claim-seat", idToken: profile.IdToken, replaceDeviceId: selected.Id);
+            response = await client.BillingAsync(profile.Email, _activation.Device.DeviceId, "claim-seat", googleIdToken: profile.IdToken, replaceDeviceId: selected.Id);
         }
         // Any state other than seat-active after a claim, including a replace that raced with
         // other devices, is treated as stale slots.
@@ -510,7 +510,7 @@ public partial class ActivationWindow : Window
         LoginEmailTextBox.Clear();
         LoginEmailTextBox.Focus();
         ApplyDecision(new LicenseDecision(
-            LicenseDecisionKind.AccessRequired,
+            LicenseDecisionKind.RequiresEmail,
             string.Empty));
     }
 
@@ -534,7 +534,7 @@ public partial class ActivationWindow : Window
         if (_activation.IsGuestTrial && !decision.IsAllowed && string.IsNullOrWhiteSpace(decision.Email))
         {
             StatusCard.Visibility = Visibility.Visible;
-            StatusTitle.Text = decision.Kind == LicenseDecisionKind.TrialExpired
+            StatusTitle.Text = decision.Kind == LicenseDecisionKind.Expired
                 ? "Your free trial has ended"
                 : TrialPurchasePromptPolicy.IsTrialUsed(decision)
                     ? "Free Trial Already Used"
@@ -548,7 +548,7 @@ public partial class ActivationWindow : Window
         // email, or the typed one, after normalization.
         if (App.LoadLicensingOptions().AutomatedBillingEnabled &&
             (TrialPurchasePromptPolicy.IsTrialUsed(decision) ||
-             (decision.Kind == LicenseDecisionKind.TrialExpired && decision.IsTrial)) &&
+             (decision.Kind == LicenseDecisionKind.Expired && decision.IsTrial)) &&
             EmailAddress.TryNormalize(decision.Email ?? LoginEmailTextBox.Text, out var reminderEmail))
         { _reminderEmail = reminderEmail; _purchaseReminder.Start(); }
         if (!string.IsNullOrWhiteSpace(decision.Email)) LoginEmailTextBox.Text = decision.Email;
@@ -587,7 +587,7 @@ public partial class ActivationWindow : Window
             StatusMessage.Text = decision.Message;
             switch (decision.Kind)
             {
-                case LicenseDecisionKind.AccessRequired:
+                case LicenseDecisionKind.RequiresEmail:
                     // This exact message is treated as the idle prompt. It and empty messages hide
                     // the card instead of showing "Account access".
                     if (string.IsNullOrWhiteSpace(decision.Message) ||
@@ -599,12 +599,12 @@ public partial class ActivationWindow : Window
                     }
                     else StatusTitle.Text = "Account access";
                     break;
-                case LicenseDecisionKind.MembershipRequired:
+                case LicenseDecisionKind.RequiresRegistration:
                     StatusTitle.Text = "Sign in with Google";
                     SetStatus("@", "#5B5CE2", "#EEF0FF");
                     StatusMessage.Text = "Sign in with Google to create your account automatically. A new eligible email and device receive a 7-day trial.";
                     break;
-                case LicenseDecisionKind.SubscriptionRequired:
+                case LicenseDecisionKind.Pending:
                     StatusTitle.Text = App.LoadLicensingOptions().AutomatedBillingEnabled
                         ? "Subscription Required / Payment Verification"
                         : "Subscription unavailable — payments coming soon";
@@ -613,11 +613,11 @@ public partial class ActivationWindow : Window
                     if (App.LoadLicensingOptions().AutomatedBillingEnabled) StatusMessage.Text = "Choose Standard or Premium. Eligible verified live payments activate automatically; no admin approval is required. If already paid, reopen the same plan to check status—do not pay again. Test payments do not unlock real licenses.";
                     SetStatus("…", "#8A6200", "#FFF5D7");
                     break;
-                case LicenseDecisionKind.DeviceBlocked:
+                case LicenseDecisionKind.Blocked:
                     StatusTitle.Text = "This Device Is Blocked";
                     SetStatus("×", "#B4232C", "#FFE4E6");
                     break;
-                case LicenseDecisionKind.DeviceLimitReached:
+                case LicenseDecisionKind.Rejected:
                     if (TrialPurchasePromptPolicy.IsTrialUsed(decision))
                     {
                         StatusTitle.Text = "Free Trial Already Used";
@@ -636,7 +636,7 @@ public partial class ActivationWindow : Window
                         SetStatus("×", "#B4232C", "#FFE4E6");
                     }
                     break;
-                case LicenseDecisionKind.TrialExpired:
+                case LicenseDecisionKind.Expired:
                     StatusTitle.Text = "License Expired — Please Contact Contoso Labs";
                     SetStatus("!", "#7637A7", "#F0E5FF");
                     // Only trial licenses are offered a plan. The check against _expiryNoticeEmail
@@ -647,7 +647,7 @@ public partial class ActivationWindow : Window
                         ShowSubscription(decision.Email ?? "", "Your trial has expired");
                     }
                     break;
-                case LicenseDecisionKind.ServerUnreachable:
+                case LicenseDecisionKind.ServerUnavailable:
                     StatusTitle.Text = "Cannot Reach Licensing Server";
                     SetStatus("!", "#B54708", "#FFF0DB");
                     break;

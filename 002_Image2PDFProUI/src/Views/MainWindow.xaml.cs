@@ -256,7 +256,7 @@ var session = TestPlanSession.Current;
                 if (slot == TagLogoSlot.Primary)
                     await _viewModel.TagStore.SaveAsync(preset, picker.FileName);
                 else
-                    await _viewModel.TagStore.SaveAsync(preset, logoPath: null, secondaryLogoPath: picker.FileName);
+                    await _viewModel.TagStore.SaveAsync(preset, sourceLogoPath: null, sourceSecondaryLogoPath: picker.FileName);
             }
             _viewModel.ReloadTagPresets();
             return true;
@@ -285,7 +285,7 @@ var session = TestPlanSession.Current;
             new SubscriptionWindow(
                 profile.Email,
                 _licenseActivation.Device.DeviceId,
-                initialTier: "premium") { Owner = this }.ShowDialog();
+                preferredPlan: "premium") { Owner = this }.ShowDialog();
         }
         finally
         {
@@ -488,5 +488,15 @@ var session = TestPlanSession.Current;
     {
         if ((sender as FrameworkElement)?.DataContext is ImageItemViewModel item)
             _viewModel.PreviewCommand.Execute(item);
+    }
+
+    /// <summary>
+    /// The nearest T at or above the element, walking the visual tree; null when there is none.
+    /// </summary>
+    private static T? FindAncestor<T>(DependencyObject? current) where T : DependencyObject
+    {
+        while (current is not null and not T)
+            current = System.Windows.Media.VisualTreeHelper.GetParent(current);
+        return current as T;
     }
 }

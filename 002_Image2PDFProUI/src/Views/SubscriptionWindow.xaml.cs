@@ -26,7 +26,7 @@ public partial class SubscriptionWindow : Window
         }
 
         bool guest = activation.IsGuestTrial;
-        new ActivationWindow(activation, protectedAccount: true) { Owner = owner }.ShowDialog();
+        new ActivationWindow(activation, accountOnly: true) { Owner = owner }.ShowDialog();
         if (guest)
         {
             // If resuming fails, only a notice is shown. The trial's expiry is left as it was.
@@ -287,9 +287,9 @@ public partial class SubscriptionWindow : Window
             using (var linker = new LicenseActivationService(licensing))
             {
                 var linked = await linker.LoginGoogleAsync(_buyer, _lifetime.Token);
-                if (linked.Kind is LicenseDecisionKind.AccountAccessRevoked or
-                    LicenseDecisionKind.ConfigurationRequired or
-                    LicenseDecisionKind.NetworkUnavailable)
+                if (linked.Kind is LicenseDecisionKind.Blocked or
+                    LicenseDecisionKind.Error or
+                    LicenseDecisionKind.ServerUnavailable)
                 {
                     throw new InvalidOperationException(linked.Message);
                 }

@@ -143,7 +143,7 @@ public partial class TagEditorWindow : Window
         _preset.SecondaryLogoLeftMarginPercent = Read(SecondaryLogoLeftMarginBox, 1, 0, 30);
         _preset.SecondaryLogoTopMarginPercent = Read(SecondaryLogoTopMarginBox, 1, 0, 30);
         _preset.ShowBorder = ShowBorderCheck.IsChecked == true;
-        _preset.BorderStyle = BorderStyleBox.SelectedItem is TagBorderChoice borderStyle ? borderStyle.Style : TagBorderStyle.Simple;
+        _preset.BorderStyle = BorderStyleBox.SelectedItem is TagBorderChoice borderStyle ? borderStyle.Style : TagBorderStyle.ClassicSingle;
         _preset.BorderThickness = Read(BorderThicknessBox, 3, 0.5, 20);
         _preset.BorderInsetPercent = Read(BorderInsetBox, 3.5, 1, 20);
         _preset.BorderColor = NormalizeColor(BorderColorBox.Text);
@@ -151,7 +151,7 @@ public partial class TagEditorWindow : Window
         _preset.BorderText = BorderTextBox.Text;
         _preset.BorderTextPosition = BorderTextPositionBox.SelectedItem is TagBorderTextPositionChoice borderTextPosition
             ? borderTextPosition.Position
-            : TagBorderTextPosition.Bottom;
+            : TagBorderTextPosition.BottomHorizontal;
         _preset.BorderTextFontSize = Read(BorderTextFontSizeBox, 18, 7, 120);
         _preset.BorderTextColor = NormalizeColor(BorderTextColorBox.Text);
         _preset.BorderTextBold = BorderTextBoldCheck.IsChecked == true;

@@ -16,9 +16,11 @@ public sealed class ImageInfoServicesTests : IDisposable
 
         var withDpi = await service.ReadAsync(_files.Image("a.jpg", 40, 30, dpi: 300));
         var without = await service.ReadAsync(_files.Image("b.png", 5, 6));
+        var png = await service.ReadAsync(_files.Image("c.png", 5, 6, dpi: 150));
 
         Assert.Equal((40, 30, 300d, "JPEG"), (withDpi.PixelWidth, withDpi.PixelHeight, withDpi.DpiX, withDpi.Format));
         Assert.Equal(96, without.DpiY);
+        Assert.Equal(150, png.DpiX, 0);
         await Assert.ThrowsAsync<NotSupportedException>(() => service.ReadAsync(_files.Text("a.gif", "x")));
         await Assert.ThrowsAsync<FileNotFoundException>(() => service.ReadAsync(_files.Path("gone.png")));
     }
