@@ -75,7 +75,7 @@ public sealed class ImageExportService : IImageExportService
                         _logger.Information($"Exported {Path.GetFileName(item.FilePath)} as {Path.GetFileName(target)} ({index + 1}/{images.Count})");
                     }
                     catch (OperationCanceledException) { throw; }
-                    catch (Exception exception) when (exception is MagickException or IOException or UnauthorizedAccessException or NotSupportedException or OutOfMemoryException or AiEngineUnavailableException or AiUnsupportedImageException)
+                    catch (Exception exception) when (IsImageFailure(exception))
                     {
                         _logger.Error($"Unable to export {Path.GetFileName(item.FilePath)}", exception);
                         var failure = new ConversionFailure(item.FilePath, $"Unable to process: {Path.GetFileName(item.FilePath)}", exception);
@@ -128,13 +128,7 @@ public sealed class ImageExportService : IImageExportService
             await Task.Run(() =>
             {
                 token.ThrowIfCancellationRequested();
-                using var image = LoadOrientedImage(item);
-                image.BackgroundColor = MagickColors.White;
-                image.Alpha(AlphaOption.Remove);
-                image.Strip();
-                image.ColorSpace = ColorSpace.sRGB;
-                image.Format = MagickFormat.Png32;
-                image.Write(normalizedPath);
+                WriteUpscaleInput(item, normalizedPath);
             }, token).ConfigureAwait(false);
 
             // The UpscaleMode enum value is passed to the upscaler as a plain integer.
@@ -153,6 +147,26 @@ public sealed class ImageExportService : IImageExportService
             TryDelete(normalizedPath);
             AiUpscaleService.RemoveResult(upscaleResult);
         }
+    }
+
+    /// <summary>
+    /// The failures of one image that the skip-or-fail path handles; anything else ends the batch.
+    /// </summary>
+    internal static bool IsImageFailure(Exception exception) =>
+        exception is MagickException or IOException or UnauthorizedAccessException or NotSupportedException or OutOfMemoryException or AiEngineUnavailableException or AiUnsupportedImageException;
+
+    /// <summary>
+    /// Writes the oriented source as the opaque, metadata-free sRGB PNG32 the upscaler takes.
+    /// </summary>
+    internal static void WriteUpscaleInput(ImageDocumentItem item, string path)
+    {
+        using var image = LoadOrientedImage(item);
+        image.BackgroundColor = MagickColors.White;
+        image.Alpha(AlphaOption.Remove);
+        image.Strip();
+        image.ColorSpace = ColorSpace.sRGB;
+        image.Format = MagickFormat.Png32;
+        image.Write(path);
     }
 
     internal static MagickImage LoadOrientedImage(ImageDocumentItem item)

@@ -61,7 +61,7 @@ public sealed class PdfConversionService : IPdfConversionService
                         _logger.Information($"Added {Path.GetFileName(item.FilePath)} to the PDF ({index + 1}/{images.Count})");
                     }
                     catch (OperationCanceledException) { throw; }
-                    catch (Exception exception) when (exception is MagickException or IOException or UnauthorizedAccessException or NotSupportedException or OutOfMemoryException or AiEngineUnavailableException or AiUnsupportedImageException)
+                    catch (Exception exception) when (ImageExportService.IsImageFailure(exception))
                     {
                         _logger.Error($"Unable to add {Path.GetFileName(item.FilePath)} to the PDF", exception);
                         var failure = new ConversionFailure(item.FilePath, $"Unable to process: {Path.GetFileName(item.FilePath)}", exception);
@@ -107,15 +107,7 @@ public sealed class PdfConversionService : IPdfConversionService
         AiUpscaleResult? upscaleResult = null;
         try
         {
-            using (var image = ImageExportService.LoadOrientedImage(item))
-            {
-                image.BackgroundColor = MagickColors.White;
-                image.Alpha(AlphaOption.Remove);
-                image.Strip();
-                image.ColorSpace = ColorSpace.sRGB;
-                image.Format = MagickFormat.Png32;
-                image.Write(normalizedPath);
-            }
+            ImageExportService.WriteUpscaleInput(item, normalizedPath);
             token.ThrowIfCancellationRequested();
             upscaleResult = await _upscaleService.UpscaleAsync(normalizedPath, (int)options.UpscaleMode, tempRoot, upscaleProgress, token).ConfigureAwait(false);
             return (new MagickImage(upscaleResult.TemporaryFilePath), upscaleResult.Scale);
