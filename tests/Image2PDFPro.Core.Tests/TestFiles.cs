@@ -31,3 +31,11 @@ public sealed class TestFiles : IDisposable
         catch { }
     }
 }
+
+/// <summary>
+/// Reports on the caller's thread, so a test reads every report as soon as the run returns.
+/// </summary>
+internal sealed class SyncProgress<T>(Action<T> report) : IProgress<T>
+{
+    public void Report(T value) => report(value);
+}

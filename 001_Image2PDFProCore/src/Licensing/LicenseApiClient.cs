@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace Image2PDFPro.Core.Licensing;
 
 /// <summary>
-/// The "Server" backend: JSON over HTTPS to LicensingOptions.LicenseServerUrl. A non-success status
+/// The "Server" backend: JSON over HTTP to LicensingOptions.LicenseServerUrl. A non-success status
 /// throws HttpRequestException carrying the status code.
 /// </summary>
 public sealed class LicenseApiClient : IDisposable
@@ -14,7 +14,7 @@ public sealed class LicenseApiClient : IDisposable
 
     public LicenseApiClient(LicensingOptions options, HttpMessageHandler? handler = null)
     {
-        if (!Uri.TryCreate(options.LicenseServerUrl.Trim().TrimEnd('/') + "/", UriKind.Absolute, out var address) || address.Scheme != Uri.UriSchemeHttps)
+        if (!Uri.TryCreate(options.LicenseServerUrl.Trim().TrimEnd('/') + "/", UriKind.Absolute, out var address))
             throw new InvalidOperationException("The licensing server is not configured.");
         _http = handler is null ? new HttpClient() : new HttpClient(handler);
         _http.BaseAddress = address;

@@ -21,7 +21,7 @@ public static class TokenTimes
     public static TokenClockState TryClassifyClock(DateTimeOffset? issued, DateTimeOffset? expires, DateTimeOffset? lastObserved, DateTimeOffset now)
     {
         if (issued is not { } from || expires is not { } until || from >= until) return TokenClockState.InvalidLease;
-        if (now < from - Skew || lastObserved > now + Skew) return TokenClockState.ClockSetBack;
+        if (now + Skew < from || lastObserved > now + Skew) return TokenClockState.ClockSetBack;
         return now >= until ? TokenClockState.LeaseExpired : TokenClockState.Forward;
     }
 }

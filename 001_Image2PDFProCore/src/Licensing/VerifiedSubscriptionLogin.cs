@@ -8,7 +8,7 @@ public static class VerifiedSubscriptionLogin
         Action<LicenseDecision> apply)
     {
         var prepared = await prepareDevice();
-        // Block, revoke and expiry decisions are applied right away, skipping both activation and
+        // Block and expiry decisions are applied right away, skipping both activation and
         // the trial.
         if (prepared.Kind is LicenseDecisionKind.Blocked or LicenseDecisionKind.Expired)
         {

@@ -1,5 +1,3 @@
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using System.Windows.Media.Imaging;
 using Image2PDFPro.Core.Models;
 using ImageMagick;
@@ -9,29 +7,17 @@ namespace Image2PDFPro.UI.ViewModels;
 /// <summary>
 /// One image in the project list; the rotation is kept on the Core item, which the export reads.
 /// </summary>
-public sealed class ImageItemViewModel(ImageDocumentItem item, BitmapSource? thumbnail) : INotifyPropertyChanged
+public sealed class ImageItemViewModel(ImageDocumentItem item, BitmapSource? thumbnail)
 {
-    private BitmapSource? _thumbnail = thumbnail;
-
-    public event PropertyChangedEventHandler? PropertyChanged;
-
     public ImageDocumentItem Item { get; } = item;
 
     public string FilePath => Item.FilePath;
 
     public string FileName => Path.GetFileName(Item.FilePath);
 
-    public int RotationDegrees
-    {
-        get => Item.RotationDegrees;
-        set { Item.RotationDegrees = value; OnPropertyChanged(); }
-    }
+    public int RotationDegrees => Item.RotationDegrees;
 
-    public BitmapSource? Thumbnail
-    {
-        get => _thumbnail;
-        set { _thumbnail = value; OnPropertyChanged(); }
-    }
+    public BitmapSource? Thumbnail { get; } = thumbnail;
 
     /// <summary>
     /// WPF cannot decode every format the Core writes (WebP among them), so the bytes are decoded
@@ -51,7 +37,4 @@ public sealed class ImageItemViewModel(ImageDocumentItem item, BitmapSource? thu
         bitmap.Freeze();
         return bitmap;
     }
-
-    private void OnPropertyChanged([CallerMemberName] string? name = null) =>
-        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
 }

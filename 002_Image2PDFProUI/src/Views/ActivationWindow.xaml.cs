@@ -30,7 +30,7 @@ public partial class ActivationWindow : Window
     private bool _busy, _trialAttempt, _createAccount;
     private readonly bool _purchaseOnly, _accountOnly;
     /// <summary>
-    /// Remembers the email whose trial-expiry prompt was already opened, so repeated TrialExpired
+    /// Remembers the email whose trial-expiry prompt was already opened, so repeated trial Expired
     /// decisions for that email open it only once.
     /// </summary>
     private string? _expiryNoticeEmail;
@@ -97,7 +97,7 @@ public partial class ActivationWindow : Window
             StatusMessage.Text = "An account is required for paid plans and access on up to 3 PCs. Your free trial does not require signup.";
             return;
         }
-        // Guards against re-entry. The reminder timer or a DeviceLimitReached decision could
+        // Guards against re-entry. The reminder timer or a Rejected decision could
         // otherwise stack a second modal purchase window.
         if (_purchaseWindowOpen) return;
         _purchaseWindowOpen = true;
@@ -234,7 +234,7 @@ public partial class ActivationWindow : Window
                 await CompleteVerifiedLoginAsync(google);
                 return;
             }
-            // With no restorable sign-in the result is AccessRequired. An empty message when no
+            // With no restorable sign-in the result is RequiresEmail. An empty message when no
             // email was typed keeps the status card hidden.
             ApplyDecision(new LicenseDecision(
                 LicenseDecisionKind.RequiresEmail,

@@ -393,6 +393,21 @@ var session = TestPlanSession.Current;
                 return;
             }
 
+            // A saved paid licence is verified online when its policy says the check is due; an
+            // unreachable server is ignored, as the saved licence runs on to its deadline.
+            if (new LicenseCacheService().Load() is { } saved && PaidOfflinePolicy.Applies(saved) &&
+                PaidOfflinePolicy.CheckDue(saved, DateTimeOffset.UtcNow))
+            {
+                try { decision = await _licenseActivation.RefreshAsync(); }
+                catch (HttpRequestException) { }
+                catch (TaskCanceledException) { }
+                if (!decision.IsAllowed)
+                {
+                    RequireLicense(decision);
+                    return;
+                }
+            }
+
             // Automatic update checks piggyback on the license timer only after the license
             // passes.
             await CheckUpdatesAsync(manual: false);
@@ -471,6 +486,14 @@ var session = TestPlanSession.Current;
         {
             DragDrop.DoDragDrop(ImageList, _draggedItem, DragDropEffects.Move);
         }
+    }
+
+    private void ImageList_DragOver(object sender, DragEventArgs e)
+    {
+        // Only a dragged list item moves here; file drops bubble on to the window handler.
+        if (!e.Data.GetDataPresent(typeof(ImageItemViewModel))) return;
+        e.Effects = DragDropEffects.Move;
+        e.Handled = true;
     }
 
     private void ImageList_Drop(object sender, DragEventArgs e)

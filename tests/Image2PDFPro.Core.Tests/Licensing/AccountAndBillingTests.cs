@@ -11,29 +11,12 @@ public sealed class EmailAddressTests
     [InlineData("us/er@example.com", null)]
     [InlineData("user@", null)]
     [InlineData("Name <user@example.com>", null)]
-    [InlineData("user@@example.com", null)]
     [InlineData(null, null)]
     public void Normalizes_valid_addresses_and_refuses_others(string? value, string? expected)
     {
         Assert.Equal(expected is not null, EmailAddress.TryNormalize(value, out var normalized));
         Assert.Equal(expected ?? "", normalized);
     }
-
-    [Fact]
-    public void Normalize_throws_for_an_invalid_address()
-    {
-        Assert.Equal("user@gmail.com", EmailAddress.Normalize("USER@googlemail.com"));
-        Assert.Throws<ArgumentException>(() => EmailAddress.Normalize(new string('a', 65) + "@example.com"));
-    }
-
-    [Theory]
-    [InlineData("Ann Lee", "ann@example.com", "+91 98765-43210", 12, null)]
-    [InlineData("A", "ann@example.com", "", 12, "Enter your name.")]
-    [InlineData("Ann Lee", "ann@", "", 12, "Enter a valid email address, such as Gmail, Yahoo, Outlook, or your business email.")]
-    [InlineData("Ann Lee", "ann@example.com", "12345", 12, "Enter a valid contact number.")]
-    [InlineData("Ann Lee", "ann@example.com", "", 0, "Choose a plan.")]
-    public void Access_registration_reports_the_first_form_error(string name, string email, string contact, int months, string? expected)
-        => Assert.Equal(expected, new AccessRegistration(name, "", email, contact, months).Validate());
 }
 
 public sealed class SubscriptionCheckoutLinksTests

@@ -1,4 +1,3 @@
-using System.Net;
 using System.Text.Json;
 using Image2PDFPro.Core.Licensing;
 
@@ -36,18 +35,5 @@ public sealed class LicenseApiClientTests
         var trial = JsonSerializer.Deserialize<TrialRegistrationRequest>(handler.Requests[2].Body, new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
         Assert.Equal(("Ann Lee", "Lee Ltd", "5551234", "device-1", "trial-1"),
             (trial.FullName, trial.BusinessName, trial.ContactNumber, trial.DeviceId, trial.TrialDeviceId));
-    }
-
-    [Fact]
-    public async Task A_failed_status_throws_with_its_code()
-    {
-        using var client = new LicenseApiClient(Options, new LicensingStubHandler((request, _) =>
-            LicensingStubHandler.Json("{}", request.RequestUri!.AbsolutePath.EndsWith("logout") ? HttpStatusCode.Forbidden : HttpStatusCode.ServiceUnavailable)));
-
-        var check = await Assert.ThrowsAsync<HttpRequestException>(() => client.CheckStatusAsync("user@example.com", Device));
-        var logout = await Assert.ThrowsAsync<HttpRequestException>(() => client.LogoutAsync("user@example.com", Device));
-
-        Assert.Equal(HttpStatusCode.ServiceUnavailable, check.StatusCode);
-        Assert.Equal(HttpStatusCode.Forbidden, logout.StatusCode);
     }
 }

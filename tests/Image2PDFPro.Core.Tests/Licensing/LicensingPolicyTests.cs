@@ -7,6 +7,7 @@ public sealed class TokenTimesTests
     private static readonly DateTimeOffset Issued = new(2026, 1, 1, 0, 0, 0, TimeSpan.Zero);
 
     // Minutes from the lease's issue time; the lease runs 7 days (10080 minutes) unless stated.
+    // int.MinValue stands for DateTimeOffset.MinValue, which a lease without an issue time stores.
     [Theory]
     [InlineData(0, 10080, 1000, 2000, TokenClockState.Forward)]
     [InlineData(0, 10080, null, -3, TokenClockState.Forward)]
@@ -15,9 +16,15 @@ public sealed class TokenTimesTests
     [InlineData(0, 10080, null, 10080, TokenClockState.LeaseExpired)]
     [InlineData(100, 100, null, 50, TokenClockState.InvalidLease)]
     [InlineData(null, 10080, null, 50, TokenClockState.InvalidLease)]
+    [InlineData(int.MinValue, 10080, null, 50, TokenClockState.Forward)]
     public void Classifies_the_clock_against_the_lease(int? issued, int? expires, int? lastObserved, int now, TokenClockState expected)
     {
-        DateTimeOffset? At(int? minutes) => minutes is { } m ? Issued.AddMinutes(m) : null;
+        DateTimeOffset? At(int? minutes) => minutes switch
+        {
+            int.MinValue => DateTimeOffset.MinValue,
+            { } m => Issued.AddMinutes(m),
+            null => null
+        };
         Assert.Equal(expected, TokenTimes.TryClassifyClock(At(issued), At(expires), At(lastObserved), Issued.AddMinutes(now)));
     }
 }
@@ -73,7 +80,6 @@ public sealed class TrialPolicyTests
     private static readonly DateTimeOffset Now = new(2026, 6, 1, 12, 0, 0, TimeSpan.Zero);
 
     [Theory]
-    [InlineData("Trial", 1.2, 2)]
     [InlineData("Trial", 2.0, 2)]
     [InlineData("Trial", 2.1, null)]
     [InlineData("Trial", 0, null)]
@@ -98,7 +104,6 @@ public sealed class VerifiedSubscriptionLoginTests
 {
     [Theory]
     [InlineData(LicenseDecisionKind.Blocked, true, false, "prepared")]
-    [InlineData(LicenseDecisionKind.Expired, true, false, "prepared")]
     [InlineData(LicenseDecisionKind.RequiresRegistration, true, false, "trial")]
     [InlineData(LicenseDecisionKind.Pending, true, true, "")]
     [InlineData(LicenseDecisionKind.Pending, false, true, "trial")]

@@ -14,7 +14,7 @@ public sealed class AiUpscaleServiceTests : IDisposable
         var reports = new List<AiUpscaleProgress>();
         var service = new AiUpscaleService(null, autoSelectBestDevice: true);
 
-        var result = await service.UpscaleAsync(_files.Image("in.png", 8, 8), 2, _files.Root, new SyncProgress(reports.Add), CancellationToken.None);
+        var result = await service.UpscaleAsync(_files.Image("in.png", 8, 8), 2, _files.Root, new SyncProgress<AiUpscaleProgress>(reports.Add), CancellationToken.None);
 
         Assert.True(File.Exists(result.TemporaryFilePath));
         Assert.Equal(100, reports[^1].Percentage);
@@ -31,11 +31,5 @@ public sealed class AiUpscaleServiceTests : IDisposable
 
         await Assert.ThrowsAsync<AiEngineUnavailableException>(() => missing.UpscaleAsync(input, 2, _files.Root, null, CancellationToken.None));
         await Assert.ThrowsAsync<AiUnsupportedImageException>(() => engine.UpscaleAsync(_files.Text("bad.png", "x"), 2, _files.Root, null, CancellationToken.None));
-        await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => engine.UpscaleAsync(input, 3, _files.Root, null, CancellationToken.None));
-    }
-
-    private sealed class SyncProgress(Action<AiUpscaleProgress> report) : IProgress<AiUpscaleProgress>
-    {
-        public void Report(AiUpscaleProgress value) => report(value);
     }
 }

@@ -19,7 +19,7 @@ public sealed class MultiFormatExportServiceTests : IDisposable
         var service = new MultiFormatExportService(new FileAppLogger(_files.Path("logs")));
 
         var result = await service.ExportAsync(items, _files.Path("out"), "Run", new OutputFormatSelection(true, true, true), new PdfConversionOptions(),
-            new ImageExportOptions(), new SyncProgress(reports.Add), null, CancellationToken.None);
+            new ImageExportOptions(), new SyncProgress<MultiFormatExportProgress>(reports.Add), null, CancellationToken.None);
 
         Assert.Equal((2, 2, 2), (result.Pdf!.PageCount, result.JpgCount, result.PngCount));
         Assert.Equal(MultiFormatExportService.PdfPath(_files.Path("out"), "Run"), result.Pdf.OutputPath);
@@ -29,10 +29,5 @@ public sealed class MultiFormatExportServiceTests : IDisposable
         Assert.Equal(reports.Select(r => r.Percentage).Order(), reports.Select(r => r.Percentage));
         Assert.Equal(200d / 3, reports.First(r => r.Status.StartsWith("Exporting PNG")).Percentage, 0.001);
         Assert.Equal(100, reports[^1].Percentage);
-    }
-
-    private sealed class SyncProgress(Action<MultiFormatExportProgress> report) : IProgress<MultiFormatExportProgress>
-    {
-        public void Report(MultiFormatExportProgress value) => report(value);
     }
 }

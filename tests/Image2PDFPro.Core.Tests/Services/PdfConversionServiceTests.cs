@@ -152,9 +152,4 @@ public sealed class PdfConversionServiceTests : IDisposable
         Assert.StartsWith("%PDF", File.ReadAllText(replaced.OutputPath));
         Assert.Equal(2, Directory.GetFiles(_files.Path("out")).Length);
     }
-
-    private sealed class SyncProgress<T>(Action<T> report) : IProgress<T>
-    {
-        public void Report(T value) => report(value);
-    }
 }
