@@ -105,18 +105,23 @@ public sealed class ImageExportService : IImageExportService
 
     private async Task RenderImageAsync(ImageDocumentItem item, string outputPath, RasterExportFormat format, ImageExportOptions options, string tempRoot, IProgress<AiUpscaleProgress> upscaleProgress, CancellationToken token)
     {
-        if (options.UpscaleMode is AiUpscaleMode.Off)
+        var (image, _) = await LoadImageAsync(_upscaleService, item, options.UpscaleMode, tempRoot, upscaleProgress, token).ConfigureAwait(false);
+        using (image)
         {
-            await Task.Run(() =>
-            {
-                token.ThrowIfCancellationRequested();
-                using var image = LoadOrientedImage(item);
-                PrepareExportImage(image, format, options);
-                token.ThrowIfCancellationRequested();
-                WriteExportImage(image, outputPath, format, options.OutputDpi);
-            }, token).ConfigureAwait(false);
-            return;
+            PrepareExportImage(image, format, options);
+            token.ThrowIfCancellationRequested();
+            WriteExportImage(image, outputPath, format, options.OutputDpi);
         }
+    }
+
+    /// <summary>
+    /// Loads the oriented image, upscaled when the mode is not Off, and returns the scale it was
+    /// enlarged by.
+    /// </summary>
+    internal static async Task<(MagickImage Image, int Scale)> LoadImageAsync(AiUpscaleService upscaleService, ImageDocumentItem item, AiUpscaleMode upscaleMode, string tempRoot, IProgress<AiUpscaleProgress> upscaleProgress, CancellationToken token)
+    {
+        token.ThrowIfCancellationRequested();
+        if (upscaleMode is AiUpscaleMode.Off) return (LoadOrientedImage(item), 1);
 
         // For upscaling, the source is first normalized to an opaque, metadata-free sRGB PNG32 in
         // the temporary folder. Both this file and the upscaler output are removed in the finally
@@ -125,22 +130,12 @@ public sealed class ImageExportService : IImageExportService
         AiUpscaleResult? upscaleResult = null;
         try
         {
-            await Task.Run(() =>
-            {
-                token.ThrowIfCancellationRequested();
-                WriteUpscaleInput(item, normalizedPath);
-            }, token).ConfigureAwait(false);
-
+            WriteUpscaleInput(item, normalizedPath);
+            token.ThrowIfCancellationRequested();
             // The UpscaleMode enum value is passed to the upscaler as a plain integer.
-            upscaleResult = await _upscaleService.UpscaleAsync(normalizedPath, (int)options.UpscaleMode, tempRoot, upscaleProgress, token).ConfigureAwait(false);
-            await Task.Run(() =>
-            {
-                token.ThrowIfCancellationRequested();
-                using var image = new MagickImage(upscaleResult.TemporaryFilePath);
-                PrepareExportImage(image, format, options);
-                token.ThrowIfCancellationRequested();
-                WriteExportImage(image, outputPath, format, options.OutputDpi);
-            }, token).ConfigureAwait(false);
+            upscaleResult = await upscaleService.UpscaleAsync(normalizedPath, (int)upscaleMode, tempRoot, upscaleProgress, token).ConfigureAwait(false);
+            token.ThrowIfCancellationRequested();
+            return (new MagickImage(upscaleResult.TemporaryFilePath), upscaleResult.Scale);
         }
         finally
         {

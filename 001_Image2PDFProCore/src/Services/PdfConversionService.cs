@@ -56,7 +56,7 @@ public sealed class PdfConversionService : IPdfConversionService
                     try
                     {
                         var upscaleProgress = new ImageExportService.InlineProgress<AiUpscaleProgress>(upscale => progress?.Report(new ConversionProgress(index + 1, images.Count, document.PageCount, Path.GetFileName(item.FilePath), upscale.Percentage, upscale.Message)));
-                        var (image, scale) = await LoadImageAsync(item, options, tempRoot, upscaleProgress, cancellationToken).ConfigureAwait(false);
+                        var (image, scale) = await ImageExportService.LoadImageAsync(_upscaleService, item, options.UpscaleMode, tempRoot, upscaleProgress, cancellationToken).ConfigureAwait(false);
                         using (image) AddPage(document, image, scale, item.Metadata, options, cancellationToken);
                         _logger.Information($"Added {Path.GetFileName(item.FilePath)} to the PDF ({index + 1}/{images.Count})");
                     }
@@ -94,29 +94,6 @@ public sealed class PdfConversionService : IPdfConversionService
             throw;
         }
         finally { ImageExportService.TryDelete(temporary); }
-    }
-
-    /// <summary>
-    /// Loads the oriented image, upscaled as in the image export when UpscaleMode is not Off, and
-    /// returns the scale it was enlarged by, so the page can still use the source's print size.
-    /// </summary>
-    private async Task<(MagickImage Image, int Scale)> LoadImageAsync(ImageDocumentItem item, PdfConversionOptions options, string tempRoot, IProgress<AiUpscaleProgress> upscaleProgress, CancellationToken token)
-    {
-        if (options.UpscaleMode is AiUpscaleMode.Off) return (ImageExportService.LoadOrientedImage(item), 1);
-        var normalizedPath = Path.Combine(tempRoot, $"image2pdf-ai-input-{Guid.NewGuid():N}.png");
-        AiUpscaleResult? upscaleResult = null;
-        try
-        {
-            ImageExportService.WriteUpscaleInput(item, normalizedPath);
-            token.ThrowIfCancellationRequested();
-            upscaleResult = await _upscaleService.UpscaleAsync(normalizedPath, (int)options.UpscaleMode, tempRoot, upscaleProgress, token).ConfigureAwait(false);
-            return (new MagickImage(upscaleResult.TemporaryFilePath), upscaleResult.Scale);
-        }
-        finally
-        {
-            ImageExportService.TryDelete(normalizedPath);
-            AiUpscaleService.RemoveResult(upscaleResult);
-        }
     }
 
     private static void AddPage(PdfDocument document, MagickImage image, int scale, ImageMetadata metadata, PdfConversionOptions options, CancellationToken token)
