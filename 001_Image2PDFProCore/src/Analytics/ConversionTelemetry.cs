@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
@@ -80,6 +81,8 @@ public sealed class ConversionTelemetry : IDisposable
             // account cannot read it.
             var token = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(s.Refresh), null, DataProtectionScope.CurrentUser));
             using var refreshResponse = await _http.PostAsync("https://securetoken.googleapis.com/v1/token?key=" + Uri.EscapeDataString(_options.FirebaseApiKey), new FormUrlEncodedContent(new Dictionary<string, string> { ["grant_type"] = "refresh_token", ["refresh_token"] = token }));
+            // A rejected refresh token is dropped, so the next call creates a new anonymous account.
+            if (refreshResponse.StatusCode is HttpStatusCode.BadRequest or HttpStatusCode.Unauthorized) { s.Refresh = null; Save(s); }
             refreshResponse.EnsureSuccessStatusCode(); using var refreshDoc = JsonDocument.Parse(await refreshResponse.Content.ReadAsStringAsync()); return refreshDoc.RootElement.GetProperty("id_token").GetString()!;
         }
         // When no refresh token is stored, a new anonymous account is created and its refresh

@@ -455,14 +455,24 @@ var session = TestPlanSession.Current;
         e.Handled = true;
         var dropped = (string[])e.Data.GetData(DataFormats.FileDrop)!;
         var files = new List<string>();
-        foreach (var item in dropped)
+        try
         {
-            // Dropped folders are expanded using the same subfolder setting as Add folder.
-            if (Directory.Exists(item))
-                files.AddRange(SupportedImages.EnumerateFolder(
-                    item, _viewModel.Settings.IncludeSubfolders));
-            else
-                files.Add(item);
+            foreach (var item in dropped)
+            {
+                // Dropped folders are expanded using the same subfolder setting as Add folder.
+                if (Directory.Exists(item))
+                    files.AddRange(SupportedImages.EnumerateFolder(
+                        item, _viewModel.Settings.IncludeSubfolders));
+                else
+                    files.Add(item);
+            }
+        }
+        catch (Exception)
+        {
+            // An unreadable folder is reported as Add folder reports it, and nothing is added.
+            MessageBox.Show(this, "The folder could not be read. Check its permissions and try again.",
+                "Add folder", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
         }
         await _viewModel.AddFilesAsync(files);
     }

@@ -369,7 +369,9 @@ public partial class TagEditorWindow : Window
 
     protected override void OnClosed(EventArgs e)
     {
-        // Cancels a render that may still be running after the window has closed.
+        // Stops a pending debounce tick, which would otherwise use the disposed source, and cancels
+        // a render that may still be running after the window has closed.
+        _previewTimer.Stop();
         _previewCancellation?.Cancel();
         _previewCancellation?.Dispose();
         base.OnClosed(e);
