@@ -73,23 +73,23 @@ public sealed class ConversionTelemetry : IDisposable
         finally { _gate.Release(); }
     }
 
-    private async Task<string> TokenAsync(State s)
+    private async Task<string> TokenAsync(State state)
     {
-        if (!string.IsNullOrEmpty(s.Refresh))
+        if (!string.IsNullOrEmpty(state.Refresh))
         {
             // The refresh token is stored encrypted for the current Windows user, so another
             // account cannot read it.
-            var token = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(s.Refresh), null, DataProtectionScope.CurrentUser));
+            var token = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(state.Refresh), null, DataProtectionScope.CurrentUser));
             using var refreshResponse = await _http.PostAsync("https://securetoken.googleapis.com/v1/token?key=" + Uri.EscapeDataString(_options.FirebaseApiKey), new FormUrlEncodedContent(new Dictionary<string, string> { ["grant_type"] = "refresh_token", ["refresh_token"] = token }));
             // A rejected refresh token is dropped, so the next call creates a new anonymous account.
-            if (refreshResponse.StatusCode is HttpStatusCode.BadRequest or HttpStatusCode.Unauthorized) { s.Refresh = null; Save(s); }
+            if (refreshResponse.StatusCode is HttpStatusCode.BadRequest or HttpStatusCode.Unauthorized) { state.Refresh = null; Save(state); }
             refreshResponse.EnsureSuccessStatusCode(); using var refreshDoc = JsonDocument.Parse(await refreshResponse.Content.ReadAsStringAsync()); return refreshDoc.RootElement.GetProperty("id_token").GetString()!;
         }
         // When no refresh token is stored, a new anonymous account is created and its refresh
         // token is kept for later calls.
         using var response = await _http.PostAsJsonAsync("https://identitytoolkit.googleapis.com/v1/accounts:signUp?key=" + Uri.EscapeDataString(_options.FirebaseApiKey), new { returnSecureToken = true });
         response.EnsureSuccessStatusCode(); using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
-        s.Refresh = Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(doc.RootElement.GetProperty("refreshToken").GetString()!), null, DataProtectionScope.CurrentUser)); Save(s);
+        state.Refresh = Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(doc.RootElement.GetProperty("refreshToken").GetString()!), null, DataProtectionScope.CurrentUser)); Save(state);
         return doc.RootElement.GetProperty("idToken").GetString()!;
     }
     private State Load() => File.Exists(_file) ? JsonSerializer.Deserialize<State>(File.ReadAllText(_file)) ?? new() : new();

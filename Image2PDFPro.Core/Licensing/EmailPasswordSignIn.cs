@@ -1,5 +1,4 @@
 using System.Linq;
-using SR = System.Net.Http;
 using System.Text.Json;using System.Net.Http.Json;
 using Image2PDFPro.Core.Licensing;
 
@@ -7,14 +6,14 @@ namespace Image2PDFPro.Core.Licensing;
 /// <summary>Email/password through Firebase Auth only; no social provider.</summary>
 public sealed class EmailPasswordSignIn : IDisposable
 {
-    readonly LicensingOptions _options; readonly SR.HttpClient _http; readonly GoogleSessionStore _store;
+    readonly LicensingOptions _options; readonly HttpClient _http; readonly GoogleSessionStore _store;
     public static GoogleProfile? CurrentProfile { get; private set; }
     static string SessionRoot => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Image2PDF Pro","Licensing","PasswordAccount");
     /// <summary>
     /// A supplied handler is used for tests or custom transport, and every request times out after
     /// 20 seconds.
     /// </summary>
-    public EmailPasswordSignIn(LicensingOptions options,SR.HttpMessageHandler? handler=null,string? root=null){_options=options;_http=handler is null?new():new(handler);_http.Timeout=TimeSpan.FromSeconds(20);_store=new(root??SessionRoot);}
+    public EmailPasswordSignIn(LicensingOptions options,HttpMessageHandler? handler=null,string? root=null){_options=options;_http=handler is null?new():new(handler);_http.Timeout=TimeSpan.FromSeconds(20);_store=new(root??SessionRoot);}
     /// <summary>
     /// Only the default session folder is cleared. Instances built with a custom root keep their
     /// stored tokens.
@@ -30,7 +29,8 @@ public sealed class EmailPasswordSignIn : IDisposable
     /// Error bodies are matched by substring in this order, and the first match picks the message.
     /// Unmatched errors get a generic message.
     /// </summary>
-    async Task<JsonDocument> PostAsync(string action, object body,CancellationToken token){using var response=await _http.PostAsJsonAsync("https://identitytoolkit.googleapis.com/v1/accounts:"+action+"?key="+Uri.EscapeDataString(_options.FirebaseApiKey),body,token).ConfigureAwait(false);var text=await response.Content.ReadAsStringAsync(token).ConfigureAwait(false);if(!response.IsSuccessStatusCode)throw new InvalidOperationException(text.Contains("OPERATION_NOT_ALLOWED")?"Email/password sign-in is not enabled in Firebase yet.":text.Contains("EMAIL_EXISTS")?"An account already exists. Log in, use Google, or choose Forgot password.":text.Contains("TOO_MANY")?"Too many attempts. Please wait and try again.":"Account request failed. Check your email and app password, or use Forgot password.");return JsonDocument.Parse(text);}    public async Task<GoogleProfile> SignInAsync(string email,string password,bool create=false,string confirmation="",CancellationToken token=default,string? name=null)
+    async Task<JsonDocument> PostAsync(string action, object body,CancellationToken token){using var response=await _http.PostAsJsonAsync("https://identitytoolkit.googleapis.com/v1/accounts:"+action+"?key="+Uri.EscapeDataString(_options.FirebaseApiKey),body,token).ConfigureAwait(false);var text=await response.Content.ReadAsStringAsync(token).ConfigureAwait(false);if(!response.IsSuccessStatusCode)throw new InvalidOperationException(text.Contains("OPERATION_NOT_ALLOWED")?"Email/password sign-in is not enabled in Firebase yet.":text.Contains("EMAIL_EXISTS")?"An account already exists. Log in, use Google, or choose Forgot password.":text.Contains("TOO_MANY")?"Too many attempts. Please wait and try again.":"Account request failed. Check your email and app password, or use Forgot password.");return JsonDocument.Parse(text);}
+    public async Task<GoogleProfile> SignInAsync(string email,string password,bool create=false,string confirmation="",CancellationToken token=default,string? name=null)
     {
         if(!EmailAddress.TryNormalize(email,out var normalized))throw new InvalidOperationException("Enter a valid email address.");
         if (create) ValidateNewPassword(password, confirmation);
@@ -62,7 +62,7 @@ public sealed class EmailPasswordSignIn : IDisposable
         // account finds nothing and returns null.
         var refresh=_store.Load(_options.FirebaseProjectId,normalized);if(refresh is null)return null;
         using var response=await _http.PostAsync("https://securetoken.googleapis.com/v1/token?key="+
-            Uri.EscapeDataString(_options.FirebaseApiKey),new SR.FormUrlEncodedContent(new Dictionary<string,string>{["grant_type"]="refresh_token",["refresh_token"]=refresh}),token).ConfigureAwait(false);
+            Uri.EscapeDataString(_options.FirebaseApiKey),new FormUrlEncodedContent(new Dictionary<string,string>{["grant_type"]="refresh_token",["refresh_token"]=refresh}),token).ConfigureAwait(false);
         // A 400 or 401 from the token endpoint means the stored refresh token is no longer
         // accepted, so the saved session and CurrentProfile are dropped and null is returned. Any
         // other failure throws and leaves the stored token in place for a later retry.

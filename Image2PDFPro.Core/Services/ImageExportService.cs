@@ -234,7 +234,7 @@ public sealed class ImageExportService : IImageExportService
         Span<byte> chunkHeader = stackalloc byte[8];
         var temporaryPath = pngPath + ".dpi";
         var buffer = new byte[streamBufferSize];
-        var firstChunk = false;
+        var densityWritten = false;
         try
         {
             using (var input = new FileStream(
@@ -271,16 +271,16 @@ public sealed class ImageExportService : IImageExportService
                     {
                         output.Write(chunkHeader);
                         CopyExactly(input, output, length + 4L, buffer);
-                        if (!firstChunk && chunkHeader.Slice(4, 4).SequenceEqual("IHDR"u8))
+                        if (!densityWritten && chunkHeader.Slice(4, 4).SequenceEqual("IHDR"u8))
                         {
                             WritePhysicalDensityChunk(output, dpi);
-                            firstChunk = true;
+                            densityWritten = true;
                         }
                     }
                 }
                 // A stream with no IHDR chunk would get no pHYs at all, so it is rejected, and the
                 // partial .dpi file is then deleted in the finally block.
-                if (!firstChunk) throw new InvalidDataException("The rendered PNG is missing its IHDR chunk.");
+                if (!densityWritten) throw new InvalidDataException("The rendered PNG is missing its IHDR chunk.");
             }
             File.Move(temporaryPath, pngPath, overwrite: true);
         }
@@ -312,9 +312,9 @@ public sealed class ImageExportService : IImageExportService
         "pHYs"u8.CopyTo(chunk.Slice(4, 4));
         // 300 DPI / 0.0254 = 11811.02, which rounds to 11811 pixels per metre. The checked cast
         // throws on negative or oversized results.
-        var metersPerUnit = checked((uint)Math.Round(dpi / 0.0254, MidpointRounding.AwayFromZero));
-        BinaryPrimitives.WriteUInt32BigEndian(chunk.Slice(8, 4), metersPerUnit);
-        BinaryPrimitives.WriteUInt32BigEndian(chunk.Slice(12, 4), metersPerUnit);
+        var pixelsPerMeter = checked((uint)Math.Round(dpi / 0.0254, MidpointRounding.AwayFromZero));
+        BinaryPrimitives.WriteUInt32BigEndian(chunk.Slice(8, 4), pixelsPerMeter);
+        BinaryPrimitives.WriteUInt32BigEndian(chunk.Slice(12, 4), pixelsPerMeter);
         chunk[16] = 1;
         // The CRC covers the type and data bytes (13) but not the length field.
         BinaryPrimitives.WriteUInt32BigEndian(chunk.Slice(17, 4), ComputePngCrc(chunk.Slice(4, 13)));
@@ -328,9 +328,9 @@ public sealed class ImageExportService : IImageExportService
     private static uint ComputePngCrc(ReadOnlySpan<byte> data)
     {
         var value = 0xffffffffu;
-        foreach (var netByte in data)
+        foreach (var dataByte in data)
         {
-            value ^= netByte;
+            value ^= dataByte;
             for (var bit = 0; bit < 8; bit++) value = (value & 1) != 0 ? 0xedb88320u ^ (value >> 1) : value >> 1;
         }
         return ~value;

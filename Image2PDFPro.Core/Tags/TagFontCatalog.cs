@@ -47,13 +47,13 @@ public static class TagFontCatalog
 
     private static IReadOnlyList<TagFontChoice> LoadChoices()
     {
-        var localized = new List<TagFontChoice>
+        var choices = new List<TagFontChoice>
         {
             new(DefaultFontId, "Arial (System)", "SANS_SERIF", null, null)
         };
 
         var path = Path.Combine(AppContext.BaseDirectory, "fonts", "catalog.json");
-        if (!File.Exists(path)) return localized;
+        if (!File.Exists(path)) return choices;
 
         try
         {
@@ -72,18 +72,18 @@ public static class TagFontCatalog
                 if (!string.IsNullOrWhiteSpace(entry.BoldFile)) _ = ResolveSafePath(AppContext.BaseDirectory, entry.BoldFile);
                 // Category defaults to "DISPLAY", which CategoryLabel maps to "Display" through
                 // its fallback arm.
-                localized.Add(new TagFontChoice(entry.Id.Trim(), entry.DisplayName.Trim(), entry.Category?.Trim() ?? "DISPLAY", entry.RegularFile, entry.BoldFile));
+                choices.Add(new TagFontChoice(entry.Id.Trim(), entry.DisplayName.Trim(), entry.Category?.Trim() ?? "DISPLAY", entry.RegularFile, entry.BoldFile));
             }
         }
         catch
         {
             // Broken bundled font metadata must not stop the desktop shell from launching.
-            return localized;
+            return choices;
         }
 
         // Arial sorts first (key 0) so Choices[0] stays the default; the rest sort by display
         // name, ignoring case.
-        return localized
+        return choices
             .OrderBy(font => font.Id == DefaultFontId ? 0 : 1)
             .ThenBy(font => font.DisplayName, StringComparer.CurrentCultureIgnoreCase)
             .ToArray();
