@@ -190,7 +190,7 @@ public sealed class LicenseActivationService : IDisposable
         if (!EmailAddress.TryNormalize(email, out _))
             return new LicenseDecision(LicenseDecisionKind.Error, "Enter a valid email address, such as Gmail, Yahoo, Outlook, or your business email.", null);
         var contact = string.Concat(registration.ContactNumber.Where(char.IsDigit));
-        if (contact.Length > 0 && (contact.Length < 7 || contact.Length > PaidVerificationDays))
+        if (contact.Length > 0 && (contact.Length < 7 || contact.Length > 15))
             return new LicenseDecision(LicenseDecisionKind.Error, "Enter a valid contact number.", null);
         var normalized = registration with { Email = EmailAddress.Normalize(email), ContactNumber = contact };
         var response = _firebase is not null
@@ -468,7 +468,7 @@ public sealed class LicenseActivationService : IDisposable
             return false;
         }
         var contact = new string((contactNumber ?? string.Empty).Where(char.IsDigit).ToArray());
-        if (contact.Length > 0 && (contact.Length < 7 || contact.Length > PaidVerificationDays))
+        if (contact.Length > 0 && (contact.Length < 7 || contact.Length > 15))
         {
             error = "Enter a valid contact number.";
             return false;

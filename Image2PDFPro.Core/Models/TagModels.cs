@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using Image2PDFPro.Core.Tags;
 
 namespace Image2PDFPro.Core.Models;
 
@@ -105,7 +106,7 @@ public sealed class TagPreset
 
     public double SecondaryFontSize { get; set; } = 22.5;
 
-    public string FontFamilyId { get; set; } = "arial";
+    public string FontFamilyId { get; set; } = TagFontCatalog.DefaultFontId;
 
     public bool Bold { get; set; } = true;
 

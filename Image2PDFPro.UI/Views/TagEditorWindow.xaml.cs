@@ -164,7 +164,7 @@ public partial class TagEditorWindow : Window
         _preset.SecondaryText = SecondaryTextBox.Text;
         _preset.FontSize = Read(FontSizeBox, 34, 8, 200);
         _preset.SecondaryFontSize = Read(SecondaryFontSizeBox, 22.5, 7, 200);
-        _preset.FontFamilyId = FontFamilyBox.SelectedItem is TagFontChoice font ? font.Id : "arial";
+        _preset.FontFamilyId = FontFamilyBox.SelectedItem is TagFontChoice font ? font.Id : TagFontCatalog.DefaultFontId;
         _preset.Bold = BoldCheck.IsChecked == true;
         _preset.TextAlignment = AlignmentBox.SelectedItem is TagTextAlignment alignment ? alignment : TagTextAlignment.Left;
         _preset.TextPosition = TextPositionBox.SelectedItem is TagPosition textPosition ? textPosition : TagPosition.TopLeft;
@@ -200,8 +200,8 @@ public partial class TagEditorWindow : Window
             // The renderer gets Clone() rather than _preset itself, because _preset keeps being
             // rewritten by SyncPreset while the render is awaited.
             var preview = _preset.Clone();
-            var pngBytes = await _renderer.RenderPreviewAsync(preview, _previewCancellation.Token);
-            PreviewImage.Source = ImageItemViewModel.ToBitmap(pngBytes);
+            var imageBytes = await _renderer.RenderPreviewAsync(preview, _previewCancellation.Token);
+            PreviewImage.Source = ImageItemViewModel.ToBitmap(imageBytes);
             PreviewMessage.Visibility = Visibility.Collapsed;
             PreviewStatus.Text = "Live preview";
         }
