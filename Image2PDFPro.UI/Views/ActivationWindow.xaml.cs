@@ -276,10 +276,9 @@ public partial class ActivationWindow : Window
             using var google = new GoogleBrowserSignIn(App.LoadLicensingOptions());
             // A stored Google session for the typed email skips the browser round trip.
             // SignInAsync opens the system browser through the shell.
-            var browserProfile = await google.RestoreAsync(LoginEmailTextBox.Text, cancellation.Token) ??
+            var profile = await google.RestoreAsync(LoginEmailTextBox.Text, cancellation.Token) ??
                 await google.SignInAsync(url => Process.Start(new ProcessStartInfo(url)
                 { UseShellExecute = true }), cancellation.Token);
-            var profile = browserProfile;
             LoginEmailTextBox.Text = profile.Email;
             _verifiedGoogle = profile;
             await CompleteVerifiedLoginAsync(profile);

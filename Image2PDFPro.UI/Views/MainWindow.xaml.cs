@@ -122,10 +122,10 @@ public partial class MainWindow : Window
         InitializeComponent();
         _viewModel = new MainViewModel();
         DataContext = _viewModel;
-// A sandbox test session replaces the normal title with its tier, email and paid-until date.
-var session = TestPlanSession.Current;
-            if (session is not null)
-                Title = $"TEST MODE — {session.Tier.ToUpperInvariant()} — {session.Email} — paid until {session.PaidUntil.LocalDateTime:d} (sandbox session: 1 hour)";
+        // A sandbox test session replaces the normal title with its tier, email and paid-until date.
+        var session = TestPlanSession.Current;
+        if (session is not null)
+            Title = $"TEST MODE — {session.Tier.ToUpperInvariant()} — {session.Email} — paid until {session.PaidUntil.LocalDateTime:d} (sandbox session: 1 hour)";
         App.ApplyTheme(_viewModel.Settings.Theme);
         _licenseActivation = new LicenseActivationService(App.LoadLicensingOptions());
         // The paid offline policy rechecks the license every minute; otherwise once an hour.
@@ -141,7 +141,7 @@ var session = TestPlanSession.Current;
         _viewModel.RequestOutputDestination = ChooseOutputDestination;
         _viewModel.RequestPreview = item => new PreviewWindow(item) { Owner = this }.ShowDialog();
         _viewModel.RequestSettings = OpenSettings;
-                _viewModel.RequestManageTags = OpenTags;
+        _viewModel.RequestManageTags = OpenTags;
         // Export is allowed when the sandbox session is active, always when the paid offline
         // policy is off, and otherwise only if a fresh startup check passes.
         _viewModel.VerifyExportAccess = async () =>
@@ -318,9 +318,9 @@ var session = TestPlanSession.Current;
     // Identity/session state changed while the window was open (plan or sign-out).
     internal void RefreshSessionDisplay()
     {
-        var s = TestPlanSession.Current;
-        if (s is not null)
-            Title = $"TEST MODE — {s.Tier.ToUpperInvariant()} — {s.Email} — paid until {s.PaidUntil.LocalDateTime:d} (sandbox session: 1 hour)";
+        var session = TestPlanSession.Current;
+        if (session is not null)
+            Title = $"TEST MODE — {session.Tier.ToUpperInvariant()} — {session.Email} — paid until {session.PaidUntil.LocalDateTime:d} (sandbox session: 1 hour)";
         else
             Title = "Upscale X — Example Works";
         // Re-evaluate plan entitlements so they are correct immediately, without a restart.
