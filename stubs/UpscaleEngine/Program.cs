@@ -2,7 +2,6 @@
 // the engine's command line (-i input -o output -s scale -g device), scales the input by the asked
 // factor with Magick.NET instead of a neural network, prints its progress as "NN.NN%" lines on
 // standard error, and exits with 2 for an input it cannot read, 1 for a bad command line.
-using System.Globalization;
 using ImageMagick;
 
 var options = new Dictionary<string, string>();
@@ -29,6 +28,6 @@ using (image)
     image.Resize(image.Width * (uint)scale, image.Height * (uint)scale);
     Console.Error.WriteLine("50.00%");
     image.Write(output, MagickFormat.Png32);
-    Console.Error.WriteLine(100.ToString("F2", CultureInfo.InvariantCulture) + "%");
+    Console.Error.WriteLine("100.00%");
 }
 return 0;
